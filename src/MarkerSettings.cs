@@ -3,43 +3,6 @@ using UnityEngine;
 
 namespace CompassWaypointsClock
 {
-    internal static class HudStyle
-    {
-        /// <summary>
-        /// This equals #EBD9AD (235, 217, 173 divided by 255), the same value as "warmwhite".
-        /// </summary>
-        internal static readonly Color DefaultColour = new Color(0.92156863f, 0.8509804f, 0.6784314f, 1f);
-        internal static bool TryColour(string value, out Color colour)
-        {
-            // Null becomes empty. Empty or unparsable input gives DefaultColour and false.
-            string text = (value ?? "").Trim().ToLowerInvariant();
-            switch (text)
-            {
-                case "gold": text = "#D4AF37"; break;
-                case "amber": text = "#FFBF00"; break;
-                case "ivory": text = "#FFFFF0"; break;
-                case "warmwhite": case "warm white": text = "#EBD9AD"; break;
-                // "gray" is turned into the "grey" spelling before parsing.
-                case "gray": text = "grey"; break;
-                case "transparent": text = "#00000000"; break;
-            }
-            // Bare hex of 3, 4, 6 or 8 digits gets a '#' prefix, so "ff0" becomes "#ff0". A word
-            // made only of hex letters, such as "bead", is therefore read as a colour.
-            if (text.Length == 3 || text.Length == 4 || text.Length == 6 || text.Length == 8)
-            {
-                bool hex = true;
-                foreach (char c in text)
-                {
-                    if (!System.Uri.IsHexDigit(c)) { hex = false; break; }
-                }
-                if (hex) { text = "#" + text; }
-            }
-            if (ColorUtility.TryParseHtmlString(text, out colour)) { return true; }
-            colour = DefaultColour;
-            return false;
-        }
-    }
-
     internal sealed class MarkerRule
     {
         internal readonly ConfigEntry<bool> Map;
