@@ -450,7 +450,7 @@ namespace CompassWaypointsClock
                         // never appear on the compass.
                         if (!pin.m_checked && pin.m_icon && pin.m_type != Minimap.PinType.None
                             && pin.m_type != Minimap.PinType.EventArea && rule.InCompassRange(origin, pin.m_pos))
-                            Consider(pin.m_pos, origin, pin.m_icon, rule.GetColour());
+                            Consider(pin.m_pos, origin, pin.m_icon, CarturCompatibility.Colour(pin, rule.GetColour()));
                     }
             }
             for (int i = 0; i < mapMarkers.Count; ++i)

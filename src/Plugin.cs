@@ -64,6 +64,7 @@ public sealed class Plugin : BaseUnityPlugin
         Markers = new MarkerSettings(Config, CompassColour.Value, mapPins.Value);
         Config.Remove(mapPins.Definition);
         MarkerSettings.RemoveObsoleteSettings(Config);
+        ExtraMapPins.Configure(Config);
         Config.Save();
         Config.SaveOnConfigSet = true;
         Tracker = new ObjectTracker(this);
@@ -75,9 +76,10 @@ public sealed class Plugin : BaseUnityPlugin
         Logger.LogInfo("Compass Waypoints and Clock 0.1.8 ready; diagnostics=" + Diagnostics.Value);
         if (Chainloader.PluginInfos.ContainsKey("neobotics.valheim_mod.hudcompass") || Chainloader.PluginInfos.ContainsKey("aedenthorn.ClockMod"))
             Logger.LogWarning("HUDCompass or Clock Mod is also loaded. Disable duplicate HUD elements or remove the replaced mod for testing.");
+        CarturCompatibility.Initialize();
     }
 
-    internal void SettingsChanged() { if (View != null) View.Invalidate(); SavedPinStyle.RequestRefresh(Minimap.instance); }
+    internal void SettingsChanged() { if (View != null) View.Invalidate(); SavedPinStyle.RequestRefresh(Minimap.instance); ExtraMapPins.Refresh(Minimap.instance); }
 
     private void Update()
     {
@@ -193,6 +195,7 @@ public sealed class Plugin : BaseUnityPlugin
         if (ObjectMap != null) ObjectMap.Reset();
         if (View != null) View.Reset();
         MarkerSprites.Release();
+        ExtraMapPins.Release();
         if (harmony != null) harmony.UnpatchSelf();
         if (Instance == this) Instance = null;
     }
