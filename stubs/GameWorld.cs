@@ -71,6 +71,30 @@ public static class GameWorld
         ZInput.m_held.Clear();
     }
 
+    /// <summary>
+    /// A ship (VikingShip, Karve, Raft, Drakkar), a Cart or a Portal (tag: its text) spawns with a new
+    /// network object: its view first, then its own component, whose Awake the game runs.
+    /// </summary>
+    public static GameObject Spawn(string kind, Vector3 position, string tag = "")
+    {
+        System.Type type = kind is "VikingShip" or "Karve" or "Raft" or "Drakkar" ? typeof(Ship) : kind == "Cart" ? typeof(Vagon)
+            : kind == "Portal" ? typeof(TeleportWorld) : throw new System.FormatException("unknown kind " + kind);
+        GameObject gameObject = Root(kind + "(Clone)");
+        gameObject.transform.position = position;
+        ZNetView view = gameObject.AddComponent<ZNetView>();
+        view.m_zdo = ZDOMan.instance.CreateNewZDO(position, kind);
+        view.m_zdo.m_text = tag;
+        gameObject.AddComponent(type);
+        return gameObject;
+    }
+
+    /// <summary>The game destroys a spawned object's network object, then the object.</summary>
+    public static void Despawn(GameObject gameObject)
+    {
+        ZDOMan.instance.HandleDestroyedZDO(gameObject.GetComponent<ZNetView>().GetZDO().m_uid);
+        Object.Destroy(gameObject);
+    }
+
     /// <summary>A text field takes or loses the keyboard focus.</summary>
     public static void Focus(bool on)
     {

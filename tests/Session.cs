@@ -58,6 +58,9 @@ internal sealed class Session : IDisposable
     internal static T Find<T>(string name) where T : Component
         => Object.FindObjectsByType<T>(FindObjectsSortMode.None).First(c => c.gameObject.name == name && c.gameObject.activeInHierarchy);
 
+    internal static bool Shown(string name)
+        => Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Any(t => t.gameObject.name == name && t.gameObject.activeInHierarchy);
+
     public void Dispose()
     {
         if (Plugin) Object.Destroy(Plugin.gameObject);

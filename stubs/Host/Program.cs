@@ -68,7 +68,7 @@ internal static class Program
     {
         Minimap map = Minimap.instance;
         Player player = Player.m_localPlayer;
-        bool needsWorld = a[0] is "player" or "camera" or "state" or "time" or "map" or "pointer" or "mapclick" or "pin";
+        bool needsWorld = a[0] is "player" or "camera" or "state" or "time" or "map" or "pointer" or "mapclick" or "pin" or "spawn";
         if (needsWorld && !map) { System.Console.WriteLine("no world: enter one first"); return; }
         switch (a[0])
         {
@@ -77,7 +77,6 @@ internal static class Program
                 PlayerLoop.Frame(.1f);
                 break;
             case "leave":
-                foreach (GameObject gameObject in spawned.Values) Object.Destroy(gameObject);
                 spawned.Clear();
                 GameWorld.Leave();
                 PlayerLoop.Frame(.1f);
@@ -112,9 +111,7 @@ internal static class Program
             case "spawn": Spawn(a[1], F(a[2]), F(a[3]), string.Join(" ", a.Skip(4))); break;
             case "move": Spawned(a[1]).transform.position = new Vector3(F(a[2]), 0f, F(a[3])); break;
             case "despawn":
-                GameObject gone = Spawned(a[1]);
-                ZDOMan.instance.HandleDestroyedZDO(gone.GetComponent<ZNetView>().GetZDO().m_uid);
-                Object.Destroy(gone);
+                GameWorld.Despawn(Spawned(a[1]));
                 spawned.Remove(uint.Parse(a[1], CultureInfo.InvariantCulture));
                 break;
             case "set":
@@ -166,15 +163,10 @@ internal static class Program
 
     private static void Spawn(string kind, float x, float z, string tag)
     {
-        Type type = kind is "VikingShip" or "Karve" or "Raft" or "Drakkar" ? typeof(Ship) : kind == "Cart" ? typeof(Vagon) : kind == "Portal" ? typeof(TeleportWorld) : throw new FormatException();
-        var gameObject = new GameObject(kind + "(Clone)");
-        gameObject.transform.position = new Vector3(x, 0f, z);
-        ZNetView view = gameObject.AddComponent<ZNetView>();
-        view.m_zdo = ZDOMan.instance.CreateNewZDO(gameObject.transform.position, kind);
-        view.m_zdo.m_text = tag;
-        gameObject.AddComponent(type);
-        spawned[view.m_zdo.m_uid.ID] = gameObject;
-        System.Console.WriteLine("spawned " + kind + " " + view.m_zdo.m_uid.ID);
+        GameObject gameObject = GameWorld.Spawn(kind, new Vector3(x, 0f, z), tag);
+        uint id = gameObject.GetComponent<ZNetView>().GetZDO().m_uid.ID;
+        spawned[id] = gameObject;
+        System.Console.WriteLine("spawned " + kind + " " + id);
     }
 
     private static GameObject Spawned(string id)

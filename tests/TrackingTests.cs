@@ -1,0 +1,45 @@
+using System.IO;
+using System.Linq;
+using CompassWaypointsClock;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+namespace Tests;
+
+public class TrackingTests
+{
+    /// <summary>J11: spawned ships are tracked by name, a destroyed one is forgotten, and the cache comes back as last seen.</summary>
+    [Fact]
+    public void ShipsAreTrackedForgottenAndRemembered()
+    {
+        using var session = new Session();
+        session.Enter();
+        GameWorld.Spawn("VikingShip", new Vector3(10f, 0f, 10f));
+        GameObject raft = GameWorld.Spawn("Raft", new Vector3(-10f, 0f, 10f));
+        GameWorld.Spawn("Portal", new Vector3(0f, 0f, 30f));
+        session.Run(.5f);
+        Assert.Equal(new[] { "Longship", "Portal", "Raft" }, session.Plugin.Tracker.Objects.Values.Select(o => o.Record.Name).OrderBy(n => n));
+        GameWorld.Despawn(raft);
+        GameWorld.Leave();
+        session.Run(.1f);
+        session.Enter();
+        Assert.Equal(new[] { "Longship", "Portal" }, session.Plugin.Tracker.Objects.Values.Select(o => o.Record.Name).OrderBy(n => n));
+        Assert.All(session.Plugin.Tracker.Objects.Values, o => Assert.True(o.LastSeen));
+    }
+
+    /// <summary>J18: destroying the plugin flushes the cache, removes its UI and its patches.</summary>
+    [Fact]
+    public void ShutDownFlushesAndUnpatches()
+    {
+        using var session = new Session();
+        session.Enter();
+        GameWorld.Spawn("Karve", new Vector3(10f, 0f, 10f));
+        session.Run(.5f);
+        Object.Destroy(session.Plugin.gameObject);
+        string cache = File.ReadAllText(Directory.GetFiles(Path.Combine(session.Folder, "CompassWaypointsClock"), "*.objects").Single());
+        Assert.Contains("\"Name\":\"Karve\"", cache);
+        Assert.False(Session.Shown("Compass"));
+        Assert.DoesNotContain(AccessTools.GetDeclaredMethods(typeof(Minimap)), method => Harmony.GetPatchInfo(method)?.Owners.Count > 0);
+    }
+}
