@@ -121,4 +121,44 @@ public class MapTests
         session.Run(.5f);
         Assert.Equal(new Color(1f, 0f, 0f, 1f), Session.Find<Image>("Map pin 0").color);
     }
+
+    /// <summary>Controls: each block reason, Alt or Shift cancelling the chord, the hint's 3 s throttle, disabled waypoints.</summary>
+    [Fact]
+    public void ControlsBlockCancelAndThrottle()
+    {
+        using var session = new Session();
+        session.Enter();
+        Player player = Player.m_localPlayer;
+        (System.Action<bool> Set, string Reason)[] blocks =
+        {
+            (on => GameWorld.Focus(on), "text field has focus"), (on => player.m_dead = on, "player is dead"),
+            (on => player.m_teleporting = on, "teleport in progress"), (on => player.m_cutscene = on, "cutscene or sleep in progress"),
+            (on => TextInput.m_visible = on, "text entry is open"), (on => UnifiedPopup.m_visible = on, "popup is open"),
+            (on => Console.m_visible = on, "console is open"), (on => Menu.m_visible = on, "menu is open"),
+            (on => StoreGui.m_visible = on, "store is open"), (on => InventoryGui.m_visible = on, "inventory is open"),
+            (on => Chat.instance.m_focus = on, "chat has focus"),
+        };
+        foreach (var block in blocks)
+        {
+            block.Set(true);
+            session.Click(map => map.OnMapDblClick(), 40f, 60f, KeyCode.LeftControl);
+            block.Set(false);
+            Assert.Contains("[message] Waypoint input blocked: " + block.Reason, session.Output);
+        }
+        var pins = Field<System.Collections.IList>(session.Map, "m_pins");
+        Assert.Equal(blocks.Length, pins.Count);
+        foreach (KeyCode other in new[] { KeyCode.RightAlt, KeyCode.LeftShift })
+            session.Click(map => map.OnMapDblClick(), 40f, 60f, KeyCode.RightControl, other);
+        Assert.Empty(session.Plugin.Engine.Document.Points);
+        Assert.Equal(blocks.Length + 2, pins.Count);
+        Assert.Contains("[message] Waypoint input blocked: use Ctrl only over the large map", session.Output);
+        session.Click(map => map.OnMapLeftClick(), 40f, 60f, KeyCode.LeftControl);
+        session.Click(map => map.OnMapLeftClick(), 40f, 60f, KeyCode.LeftControl);
+        session.Run(3f);
+        session.Click(map => map.OnMapLeftClick(), 40f, 60f, KeyCode.LeftControl);
+        Assert.Equal(2, session.Output.Split("[message] Hold Ctrl and double-left-click to add a waypoint").Length - 1);
+        session.Plugin.EnableWaypoints.Value = false;
+        session.Click(map => map.OnMapDblClick(), 40f, 60f, KeyCode.LeftControl);
+        Assert.Contains("[message] Waypoints disabled in config", session.Output);
+    }
 }

@@ -8,15 +8,17 @@ namespace Tests;
 
 public class RouteTests
 {
-    /// <summary>J7: staying inside the radius past the arming delay reaches the target, with a chime; kept as visited when AutoRemoveVisited is off.</summary>
+    /// <summary>J7: staying inside the radius past the arming delay reaches the target, with a chime; kept as visited once the map's toggle turns removal off.</summary>
     [Fact]
     public void ArrivalMarksVisitedAndMovesOn()
     {
         using var session = new Session();
         session.Enter();
-        session.Plugin.AutoRemoveVisited.Value = false;
         session.Click(map => map.OnMapDblClick(), 40f, 60f, KeyCode.LeftControl);
         session.Click(map => map.OnMapDblClick(), 200f, 60f, KeyCode.LeftControl);
+        session.Run(.1f);
+        Session.Find<UnityEngine.UI.Toggle>("Remove visited waypoints").isOn = false;
+        Assert.Contains("[message] Visited waypoints will stay on the map", session.Output);
         session.Map.m_mode = Minimap.MapMode.Small;
         Player.m_localPlayer.transform.position = new Vector3(42f, 5f, 60f);
         session.Run(1.5f);
