@@ -154,7 +154,7 @@ public class MapTests
         Assert.Contains("[message] Waypoint input blocked: use Ctrl only over the large map", session.Output);
         session.Click(map => map.OnMapLeftClick(), 40f, 60f, KeyCode.LeftControl);
         session.Click(map => map.OnMapLeftClick(), 40f, 60f, KeyCode.LeftControl);
-        session.Run(3f);
+        session.Run(3.2f);
         session.Click(map => map.OnMapLeftClick(), 40f, 60f, KeyCode.LeftControl);
         Assert.Equal(2, session.Output.Split("[message] Hold Ctrl and double-left-click to add a waypoint").Length - 1);
         session.Plugin.EnableWaypoints.Value = false;

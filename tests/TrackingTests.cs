@@ -28,7 +28,7 @@ public class TrackingTests
         Assert.All(session.Plugin.Tracker.Objects.Values, o => Assert.True(o.LastSeen));
     }
 
-    /// <summary>J18: destroying the plugin flushes the cache, removes its UI and its patches.</summary>
+    /// <summary>J18: destroying the plugin flushes the cache, removes its UI, releases its sprites and removes its patches.</summary>
     [Fact]
     public void ShutDownFlushesAndUnpatches()
     {
@@ -36,7 +36,9 @@ public class TrackingTests
         session.Enter();
         GameWorld.Spawn("Karve", new Vector3(10f, 0f, 10f));
         session.Run(.5f);
+        Sprite ore = session.Map.m_icons.Single(s => (int)s.m_name == 40).m_icon;
         Object.Destroy(session.Plugin.gameObject);
+        Assert.False(ore);
         string cache = File.ReadAllText(Directory.GetFiles(Path.Combine(session.Folder, "CompassWaypointsClock"), "*.objects").Single());
         Assert.Contains("\"Name\":\"Karve\"", cache);
         Assert.False(Session.Shown("Compass"));
