@@ -88,12 +88,22 @@ public class Minimap : MonoBehaviour
 
     private float PinInteractRadius => PinPixels * MetresPerPixel;
 
+    /// <summary>The screen point of the large map image's bottom-left corner.</summary>
+    private Vector3 ImageCorner
+    {
+        get
+        {
+            Rect rect = m_mapImageLarge.rectTransform.rect;
+            return m_mapImageLarge.rectTransform.TransformPoint(new Vector3(rect.xMin, rect.yMin, 0f));
+        }
+    }
+
     /// <summary>The world point under a screen point of the large map.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private Vector3 ScreenToWorldPoint(Vector3 screen)
     {
         Rect uv = m_mapImageLarge.uvRect, rect = m_mapImageLarge.rectTransform.rect;
-        Vector3 corner = m_mapImageLarge.rectTransform.TransformPoint(new Vector3(rect.xMin, rect.yMin, 0f));
+        Vector3 corner = ImageCorner;
         float u = uv.xMin + (screen.x - corner.x) / rect.width * uv.width, v = uv.yMin + (screen.y - corner.y) / rect.height * uv.height;
         return new Vector3((u * m_textureSize - m_textureSize / 2f) * m_pixelSize, 0f, (v * m_textureSize - m_textureSize / 2f) * m_pixelSize);
     }
@@ -102,7 +112,7 @@ public class Minimap : MonoBehaviour
     public Vector3 WorldToScreenPoint(Vector3 world)
     {
         Rect uv = m_mapImageLarge.uvRect, rect = m_mapImageLarge.rectTransform.rect;
-        Vector3 corner = m_mapImageLarge.rectTransform.TransformPoint(new Vector3(rect.xMin, rect.yMin, 0f));
+        Vector3 corner = ImageCorner;
         float u = (world.x / m_pixelSize + m_textureSize / 2f) / m_textureSize, v = (world.z / m_pixelSize + m_textureSize / 2f) / m_textureSize;
         return new Vector3(corner.x + (u - uv.xMin) / uv.width * rect.width, corner.y + (v - uv.yMin) / uv.height * rect.height, 0f);
     }
@@ -127,6 +137,7 @@ public class Minimap : MonoBehaviour
     private void UpdatePins()
     {
         m_pinUpdateRequired = false;
+        Vector3 corner = ImageCorner;
         foreach (PinData pin in m_pins)
         {
             int type = (int)pin.m_type;
@@ -154,7 +165,6 @@ public class Minimap : MonoBehaviour
                 }
             }
             pin.m_uiElement.gameObject.SetActive(true);
-            Vector3 corner = m_mapImageLarge.rectTransform.TransformPoint(new Vector3(m_mapImageLarge.rectTransform.rect.xMin, m_mapImageLarge.rectTransform.rect.yMin, 0f));
             pin.m_uiElement.anchoredPosition = WorldToScreenPoint(pin.m_pos) - corner;
             pin.m_iconElement.sprite = pin.m_icon;
             pin.m_iconElement.color = pin.m_checked ? new Color(1f, 1f, 1f, .5f) : Color.white;

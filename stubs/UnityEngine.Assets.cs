@@ -76,10 +76,9 @@ public static class ImageConversion
 public sealed class Sprite : Object
 {
     public Texture2D texture { get; private set; }
-    public Rect rect { get; private set; }
 
     public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
-        => new Sprite { texture = texture, rect = rect, name = texture.name };
+        => new Sprite { texture = texture, name = texture.name };
 }
 
 public sealed class AudioClip : Object
