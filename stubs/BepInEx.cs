@@ -23,7 +23,6 @@ namespace BepInEx
 
     public sealed class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
     }
 
@@ -34,16 +33,14 @@ namespace BepInEx
 
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
-        public PluginInfo Info { get; }
         public ConfigFile Config { get; }
         protected ManualLogSource Logger { get; }
 
-        /// <summary>Info, Config and Logger are there before Awake runs.</summary>
+        /// <summary>The plugin list entry, Config and Logger are there before Awake runs.</summary>
         protected BaseUnityPlugin()
         {
             BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>();
-            Info = new PluginInfo { Metadata = metadata, Instance = this };
-            Bootstrap.Chainloader.PluginInfos[metadata.GUID] = Info;
+            Bootstrap.Chainloader.PluginInfos[metadata.GUID] = new PluginInfo { Instance = this };
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);
             Logger = new ManualLogSource(metadata.Name);
         }
@@ -72,7 +69,6 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
-        public void LogMessage(object data) => Log("Message", data);
     }
 }
 
@@ -116,8 +112,6 @@ namespace BepInEx.Configuration
 
     public sealed class SettingChangedEventArgs : EventArgs
     {
-        public ConfigEntryBase ChangedSetting { get; }
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) => ChangedSetting = changedSetting;
     }
 
     public abstract class ConfigEntryBase
@@ -230,7 +224,7 @@ namespace BepInEx.Configuration
 
         internal void Changed(ConfigEntryBase entry)
         {
-            SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
+            SettingChanged?.Invoke(this, new SettingChangedEventArgs());
             if (SaveOnConfigSet) Save();
         }
 

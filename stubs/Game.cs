@@ -20,7 +20,7 @@ public class Player : MonoBehaviour
 
 public class MessageHud : MonoBehaviour
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { TopLeft = 1 }
 }
 
 public class ZNet : MonoBehaviour
@@ -121,7 +121,6 @@ public class ZDO
     public ZDOID m_uid;
     public string m_prefabName = "";
     public string m_text = "";
-    public Vector3 m_position;
 
     /// <summary>A stable hash of the prefab's name (FNV-1a).</summary>
     public int GetPrefab()
@@ -143,7 +142,6 @@ public readonly struct ZDOID : System.IEquatable<ZDOID>
     public override int GetHashCode() => UserID.GetHashCode() ^ (int)ID;
     public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
     public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
-    public override string ToString() => UserID + ":" + ID;
 }
 
 public class ZDOMan
@@ -154,8 +152,8 @@ public class ZDOMan
     public readonly long m_sessionID = System.Random.Shared.NextInt64(1, long.MaxValue);
     private uint m_nextUid = 1;
 
-    public ZDO CreateNewZDO(Vector3 position, string prefabName)
-        => new ZDO { m_uid = new ZDOID(m_sessionID, m_nextUid++), m_position = position, m_prefabName = prefabName };
+    public ZDO CreateNewZDO(string prefabName)
+        => new ZDO { m_uid = new ZDOID(m_sessionID, m_nextUid++), m_prefabName = prefabName };
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void HandleDestroyedZDO(ZDOID uid) { }

@@ -82,7 +82,7 @@ public static class GameWorld
         GameObject gameObject = Root(kind + "(Clone)");
         gameObject.transform.position = position;
         ZNetView view = gameObject.AddComponent<ZNetView>();
-        view.m_zdo = ZDOMan.instance.CreateNewZDO(position, kind);
+        view.m_zdo = ZDOMan.instance.CreateNewZDO(kind);
         view.m_zdo.m_text = tag;
         gameObject.AddComponent(type);
         return gameObject;

@@ -65,8 +65,6 @@ public sealed class GameObject : Object
         foreach (Type type in components) if (type != typeof(RectTransform) && type != typeof(Transform)) AddComponent(type);
     }
 
-    public GameObject() : this("New Game Object") { }
-
     public bool activeSelf => active;
     public bool activeInHierarchy => !destroyed && active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
     public void SetActive(bool value) => active = value;

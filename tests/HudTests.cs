@@ -43,7 +43,7 @@ public class HudTests
         Assert.Equal("12:00 pm", Text("Time"));
     }
 
-    /// <summary>J6: the first unvisited waypoint is the target, labelled with the way to turn and its distance.</summary>
+    /// <summary>J6: the first unvisited waypoint is the target, labelled with the way to turn and its distance; one behind the player sits at the compass edge with an arrow.</summary>
     [Fact]
     public void TargetLabelPointsTheWay()
     {
@@ -54,6 +54,12 @@ public class HudTests
         session.Run(.5f);
         Assert.Equal("› Next Waypoint · 141 m", Text("Destination"));
         Assert.Equal(new Vector2(135f, -13f), Session.Find<Image>("Next waypoint diamond").rectTransform.anchoredPosition);
+        Player.m_localPlayer.transform.position = new Vector3(200f, 0f, 200f);
+        session.Run(.5f);
+        Assert.Equal("‹ Next Waypoint · 141 m", Text("Destination"));
+        Assert.Equal("‹", Text("Waypoint bearing"));
+        Assert.Equal(new Vector2(-270f, -13f), Session.Find<TMP_Text>("Waypoint bearing").rectTransform.anchoredPosition);
+        Assert.False(Session.Shown("Next waypoint diamond"));
     }
 
     /// <summary>J13: of 20 pins in range, the 16 nearest are on the compass, sized by distance.</summary>

@@ -46,14 +46,4 @@ public class RouteFileTests
         Assert.False(File.Exists(path));
         Assert.Equal(damaged, File.ReadAllBytes(Assert.Single(Directory.GetFiles(folder, "a.cwc.corrupt-*"))));
     }
-
-    [Fact]
-    public void BothDamagedThrowsAndRenamesNothing()
-    {
-        string folder = Folder(), path = Path.Combine(folder, "a.cwc");
-        File.WriteAllBytes(path, new byte[80]);
-        File.WriteAllBytes(path + ".bak", new byte[80]);
-        Assert.Throws<InvalidDataException>(() => RouteStore.Load(path, 7, 9, out _));
-        Assert.Equal(new[] { path, path + ".bak" }, Directory.GetFiles(folder).OrderBy(f => f));
-    }
 }

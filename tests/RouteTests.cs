@@ -8,7 +8,7 @@ namespace Tests;
 
 public class RouteTests
 {
-    /// <summary>J7: staying inside the radius past the arming delay reaches the target, with a chime; kept as visited once the map's toggle turns removal off.</summary>
+    /// <summary>J7: staying inside the radius past the arming delay reaches the target, with a chime; by default it is removed and the rest renumbered, and kept as visited once the map's toggle turns removal off.</summary>
     [Fact]
     public void ArrivalMarksVisitedAndMovesOn()
     {
@@ -16,9 +16,7 @@ public class RouteTests
         session.Enter();
         session.Click(map => map.OnMapDblClick(), 40f, 60f, KeyCode.LeftControl);
         session.Click(map => map.OnMapDblClick(), 200f, 60f, KeyCode.LeftControl);
-        session.Run(.1f);
-        Session.Find<UnityEngine.UI.Toggle>("Remove visited waypoints").isOn = false;
-        Assert.Contains("[message] Visited waypoints will stay on the map", session.Output);
+        session.Click(map => map.OnMapDblClick(), 400f, 60f, KeyCode.LeftControl);
         session.Map.m_mode = Minimap.MapMode.Small;
         Player.m_localPlayer.transform.position = new Vector3(42f, 5f, 60f);
         session.Run(1.5f);
@@ -26,6 +24,16 @@ public class RouteTests
         session.Run(2f);
         Assert.Contains("[message] Waypoint 1 reached", session.Output);
         Assert.Contains("[sound] Waypoint arrival: 10584 samples at 44100 Hz, volume 0.5", session.Output);
+        Assert.Equal(new[] { 200, 400 }, session.Plugin.Engine.Document.Points.Select(p => Mathf.RoundToInt(p.X)));
+        Assert.Equal("Waypoint 1", session.Plugin.Engine.Label(session.Plugin.Engine.ActiveIndex));
+        session.Map.m_mode = Minimap.MapMode.Large;
+        session.Run(.1f);
+        Session.Find<UnityEngine.UI.Toggle>("Remove visited waypoints").isOn = false;
+        Assert.Contains("[message] Visited waypoints will stay on the map", session.Output);
+        session.Map.m_mode = Minimap.MapMode.Small;
+        Player.m_localPlayer.transform.position = new Vector3(202f, 5f, 60f);
+        session.Run(3.5f);
+        Assert.Equal(2, session.Output.Split("[message] Waypoint 1 reached").Length - 1);
         Assert.True(session.Plugin.Engine.Document.Points[0].Visited);
         Assert.Equal(1, session.Plugin.Engine.ActiveIndex);
     }

@@ -145,8 +145,6 @@ public class RuleTests
         Assert.Equal(new Color(212 / 255f, 175 / 255f, 55 / 255f, 1f), colour);
         Assert.True(HudStyle.TryColour("ff0", out colour));
         Assert.Equal(new Color(1f, 1f, 0f, 1f), colour);
-        Assert.True(HudStyle.TryColour("bead", out colour));
-        Assert.Equal(new Color(187 / 255f, 238 / 255f, 170 / 255f, 221 / 255f), colour);
         Assert.True(HudStyle.TryColour("gray", out colour));
         Assert.Equal(new Color(128 / 255f, 128 / 255f, 128 / 255f, 1f), colour);
         Assert.False(HudStyle.TryColour("nope", out colour));

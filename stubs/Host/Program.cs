@@ -1,6 +1,6 @@
 // Stand-in for the game with its mod loader: the start. It loads the plugin as the loader does, plays
-// the game's world and the player's hands from typed commands (../shared/HOST.md), and prints what the
-// screen and the speakers would show. The plugin's own code does all the work.
+// the game's world and the player's hands from typed commands (the README lists them), and prints
+// what the screen and the speakers would show. The plugin's own code does all the work.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
