@@ -152,7 +152,7 @@ namespace BepInEx.Configuration
                 T clamped = Clamp(value);
                 if (Equals(this.value, clamped)) return;
                 this.value = clamped;
-                ConfigFile.Changed(this);
+                ConfigFile.Changed();
             }
         }
 
@@ -222,7 +222,7 @@ namespace BepInEx.Configuration
             return removed;
         }
 
-        internal void Changed(ConfigEntryBase entry)
+        internal void Changed()
         {
             SettingChanged?.Invoke(this, new SettingChangedEventArgs());
             if (SaveOnConfigSet) Save();
