@@ -54,7 +54,7 @@ public static class NavigationMath
             char c = s[i]; if (char.IsControl(c) || c == '<' || c == '>' || char.IsSurrogate(c)) continue;
             if (keep.Count < 48) keep.Add(c);
         }
-        return new string(keep.ToArray());
+        return new string(keep.ToArray()).Trim();
     }
     public static bool Valid(Waypoint p)
     {

@@ -88,6 +88,10 @@ public class RouteTests
         RouteDocument copy = RouteEngine.Clone(engine.Document);
         copy.Points[0].Name = "changed";
         Assert.Equal("bBay/b", engine.Document.Points[0].Name);
+        Assert.True(engine.Rename(1, new string('n', 47) + " tail", 0));
+        Assert.True(engine.SavePlan("\u0001 Harbour", 0));
+        Assert.Equal(new string('n', 47), engine.Document.Points[1].Name);
+        Assert.Equal("Harbour", RouteStore.Decode(RouteStore.Encode(engine.Document), 1, 2).Plans.Single().Name);
     }
 
     /// <summary>J10: other mods append through NavigationApi; an empty label is refused; readiness follows the setting.</summary>
