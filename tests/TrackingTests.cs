@@ -18,7 +18,7 @@ public class TrackingTests
         GameWorld.Spawn("VikingShip", new Vector3(10f, 0f, 10f));
         GameObject raft = GameWorld.Spawn("Raft", new Vector3(-10f, 0f, 10f));
         GameWorld.Spawn("Portal", new Vector3(0f, 0f, 30f));
-        string gate = new string('p', 47);
+        string gate = new string('Q', 47);
         GameWorld.Spawn("Portal", new Vector3(0f, 0f, 40f), gate + " gate");
         session.Run(.5f);
         Assert.Equal(new[] { "Longship", "Portal", gate, "Raft" }, session.Plugin.Tracker.Objects.Values.Select(o => o.Record.Name).OrderBy(n => n));
