@@ -119,10 +119,7 @@ namespace CompassWaypointsClock
                 yield return AccessTools.Method(typeof(Minimap), name);
         }
 
-        /// <summary>
-        /// This ID must stay equal to CarturCompatibility.Id.
-        /// </summary>
-        [HarmonyBefore("com.jekkle.valheim.carturmappins")]
+        [HarmonyBefore(CarturCompatibility.Id)]
         private static bool Prefix(Minimap __instance, MethodBase __originalMethod)
             => Controls.Handle(__instance, __originalMethod.Name);
     }

@@ -87,10 +87,10 @@ namespace CompassWaypointsClock
             bool[] visible = (bool[])Visible.GetValue(map);
             // The map's visibility array is indexed by pin type, so it must reach index 46 (First
             // + Count = 47). Slots added here start out visible.
-            if (visible == null || visible.Length < 47)
+            if (visible == null || visible.Length < First + Count)
             {
                 int oldLength = visible == null ? 0 : visible.Length;
-                bool[] resized = new bool[47];
+                bool[] resized = new bool[First + Count];
                 if (visible != null) { Array.Copy(visible, resized, oldLength); }
                 for (int i = oldLength; i < resized.Length; i++) { resized[i] = true; }
                 Visible.SetValue(map, resized);

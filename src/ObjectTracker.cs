@@ -60,7 +60,7 @@ namespace CompassWaypointsClock
             {
                 // The cap only blocks new objects; ones already tracked keep updating, and the
                 // warning is shown once per session.
-                if (Objects.Count >= 4096)
+                if (Objects.Count >= TrackedStore.Limit)
                 {
                     if (!limitWarned) { plugin.Notice("Tracked-object limit reached; existing markers retained"); limitWarned = true; }
                     return;

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace CompassWaypointsClock;
 
-[BepInPlugin("au.quarazo.compasswaypointsclock", "Compass Waypoints and Clock", "0.1.8")]
+[BepInPlugin(Id, "Compass Waypoints and Clock", "0.1.8")]
 public sealed class Plugin : BaseUnityPlugin
 {
     public const string Id = "au.quarazo.compasswaypointsclock";

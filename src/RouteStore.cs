@@ -72,7 +72,7 @@ public static class RouteStore
     {
         int count = reader.ReadInt32();
         // The cap bounds both memory use and the read loop against a corrupt count.
-        if (count < 0 || count > 128)
+        if (count < 0 || count > RouteEngine.MaxPoints)
             throw new InvalidDataException("Invalid waypoint count");
         for (int i = 0; i < count; i++)
         {
@@ -154,7 +154,7 @@ public static class RouteStore
                 throw new InvalidDataException("Route belongs to another world/character");
             Points(reader, doc.Points, legacy);
             int planCount = reader.ReadInt32();
-            if (planCount < 0 || planCount > 16)
+            if (planCount < 0 || planCount > RouteEngine.MaxPlans)
                 throw new InvalidDataException("Invalid saved route count");
             for (int i = 0; i < planCount; i++)
             {
