@@ -29,7 +29,7 @@ internal static class DiscoverTrackedObject
         if (plugin && plugin.Tracker != null)
         {
             try { plugin.Tracker.Observe(__instance); }
-            catch (System.Exception e) { plugin.Notice("Object discovery failed: " + e.Message); }
+            catch (Exception e) { plugin.Notice("Object discovery failed: " + e.Message); }
         }
     }
 }

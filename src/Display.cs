@@ -428,7 +428,7 @@ namespace CompassWaypointsClock
                     {
                         // Reference comparison, so only the active entry is skipped, not another
                         // waypoint at the same spot.
-                        if (plugin.Engine.ActiveIndex >= 0 && (object)point == plugin.Engine.Document.Points[plugin.Engine.ActiveIndex]) continue;
+                        if (plugin.Engine.ActiveIndex >= 0 && point == plugin.Engine.Document.Points[plugin.Engine.ActiveIndex]) continue;
                         Vector3 position = new Vector3(point.X, point.Y, point.Z);
                         if (rule.InCompassRange(origin, position))
                         {

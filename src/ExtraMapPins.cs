@@ -4,13 +4,9 @@ using System.IO;
 using System.Reflection;
 using BepInEx.Configuration;
 using HarmonyLib;
-using Sprite = UnityEngine.Sprite;
-using Texture2D = UnityEngine.Texture2D;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using Button = UnityEngine.UI.Button;
-using Image = UnityEngine.UI.Image;
 
 namespace CompassWaypointsClock
 {
@@ -126,7 +122,7 @@ namespace CompassWaypointsClock
             Register(map);
             // Each pin keeps its own sprite reference, so updating m_icons alone would leave
             // existing pins and their UI elements showing the old style.
-            foreach (Minimap.PinData pin in (System.Collections.Generic.List<Minimap.PinData>)AccessTools.Field(typeof(Minimap), "m_pins").GetValue(map))
+            foreach (Minimap.PinData pin in (List<Minimap.PinData>)AccessTools.Field(typeof(Minimap), "m_pins").GetValue(map))
             {
                 if (!Own(pin.m_type)) { continue; }
                 pin.m_icon = Icon((int)pin.m_type - First);
@@ -303,7 +299,7 @@ namespace CompassWaypointsClock
             {
                 Transform parent = map.m_publicPosition.transform.parent;
                 publicBounds = RectTransformUtility.CalculateRelativeRectTransformBounds(root,
-                    parent && parent != root ? parent : (Transform)map.m_publicPosition.transform);
+                    parent && parent != root ? parent : map.m_publicPosition.transform);
                 // The rail's bottom is kept 8 above the public-position toggle.
                 stackBottom = Mathf.Max(stackBottom, publicBounds.max.y + 8);
             }
