@@ -88,10 +88,10 @@ namespace CompassWaypointsClock
                 // appears only when Ctrl is held.
                 if (!MapChord())
                 {
-                    var diagnostic = Plugin.Instance;
-                    if (diagnostic && (ZInput.GetKey(KeyCode.LeftControl) || ZInput.GetKey(KeyCode.RightControl)))
-                        diagnostic.Notice(!diagnostic.EnableWaypoints.Value ? "Waypoints disabled in config"
-                            : !diagnostic.Active ? "Waypoint storage unavailable - check the log"
+                    var plugin = Plugin.Instance;
+                    if (plugin && (ZInput.GetKey(KeyCode.LeftControl) || ZInput.GetKey(KeyCode.RightControl)))
+                        plugin.Notice(!plugin.EnableWaypoints.Value ? "Waypoints disabled in config"
+                            : !plugin.Active ? "Waypoint storage unavailable - check the log"
                             : "Waypoint input blocked: " + (BlockReason() ?? "use Ctrl only over the large map"));
                     return true;
                 }

@@ -186,8 +186,8 @@ namespace CompassWaypointsClock
 
             RectTransform panel = Rect("Marker filter choices", mapUi, new Vector2(0f, 1f), new Vector2(165f, -349f), new Vector2(290f, 496f));
             filterPanel = panel.gameObject;
-            Image background2 = filterPanel.AddComponent<Image>();
-            background2.color = new Color(.055f, .07f, .065f, .96f);
+            Image panelBackground = filterPanel.AddComponent<Image>();
+            panelBackground.color = new Color(.055f, .07f, .065f, .96f);
             Text("Map heading", panel, new Vector2(25f, 225f), new Vector2(65f, 24f), "Map", 15f);
             Text("Compass heading", panel, new Vector2(100f, 225f), new Vector2(85f, 24f), "Compass", 15f);
             // One row per enum value; this assumes the MarkerKind values run from 0 without gaps.

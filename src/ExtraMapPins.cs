@@ -316,12 +316,12 @@ namespace CompassWaypointsClock
             RectTransform picker = map.m_largeRoot.transform.Find("CarturIconPicker") as RectTransform;
             if (picker && picker.gameObject.activeInHierarchy)
             {
-                Bounds icon = RectTransformUtility.CalculateRelativeRectTransformBounds(root, picker);
+                Bounds pickerBounds = RectTransformUtility.CalculateRelativeRectTransformBounds(root, picker);
                 // If the rail overlaps the other picker's rectangle on both axes, it moves 8 to
                 // the left of that picker.
-                if (y < icon.max.y && y + Panel.rect.height > icon.min.y && x > icon.min.x && x - Panel.rect.width < icon.max.x)
+                if (y < pickerBounds.max.y && y + Panel.rect.height > pickerBounds.min.y && x > pickerBounds.min.x && x - Panel.rect.width < pickerBounds.max.x)
                 {
-                    x = icon.min.x - 8;
+                    x = pickerBounds.min.x - 8;
                 }
             }
             // Converts root-local coordinates into the offset from the bottom-right anchor.
