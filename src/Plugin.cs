@@ -40,7 +40,7 @@ public sealed class Plugin : BaseUnityPlugin
     {
         Instance = this;
         // Automatic saving stays off while settings are bound and obsolete ones are removed, so
-        // the file is written once at line 107 instead of once per entry.
+        // the file is written once by Config.Save below instead of once per entry.
         Config.SaveOnConfigSet = false;
         ShowCompass = Config.Bind("Display", "ShowCompass", true, "Display the compass independently of the clock.");
         ShowClock = Config.Bind("Display", "ShowClock", true, "Display the clock independently of the compass. Clock-only mode is supported.");
